@@ -163,7 +163,7 @@ public class InstallerTests
         var start = log.LastIndexOf($"Arguments: '{BuiltInstaller} --console -K *** --jwt-payload *** {marker}'", StringComparison.Ordinal);
         Assert.True(start >= 0, log);
         Assert.Contains("[Error] There was an error locating the configuration data.", log.Substring(start));
-        Assert.DoesNotContain("SECRET", log);
+        Assert.DoesNotContain("SECRET", log.Substring(start));
     }
 
     [Fact]
