@@ -73,11 +73,11 @@ public class InstallerTests
     [Fact]
     public void NextStage_RunsWithForwardedArgumentsAndItsExitCodeIsReturned()
     {
-        var run = Run(@"--console --allow-force-reboot extra --key K --config-json ""{\""a\"":1}"" --exit-code 7");
+        var run = Run(@"--console --allow-force-reboot ""my folder/extra"" --key K --config-json ""{\""a\"":1}"" --exit-code 7");
 
         Assert.Equal(7, run.ExitCode);
-        AssertForwarded(run, "--console", "--allow-force-reboot", "extra", "--exit-code", "7", "--key", "K", "--config-json", @"{""a"":1}", "--net462");
-        Assert.Empty(Directory.GetFiles(TempFolder, "*.exe"));
+        AssertForwarded(run, "--console", "--allow-force-reboot", "my folder/extra", "--exit-code", "7", "--key", "K", "--config-json", @"{""a"":1}", "--net462");
+        Assert.Empty(Directory.GetFileSystemEntries(TempFolder));
     }
 
     [Fact]

@@ -192,13 +192,13 @@ namespace Installer
                     }
 
                     const string innerInstallerExe = @"Brinefen.Installer.exe";
-                    var innerInstallerPath = Path.Combine(Path.GetTempPath(), innerInstallerExe);
+                    var innerInstallerPath = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName, innerInstallerExe);
                     logger.Information($"Next stage installer: `{innerInstallerExe}`, '{innerInstallerPath}'");
 
                     try
                     {
-                        // Any leftover file from an earlier run is deleted so extraction writes a
-                        // fresh copy to a fixed temp path.
+                        // Extraction writes a fresh copy into a new folder of its own, under a
+                        // random name in the temp folder, so no other process can foresee the path.
                         ZenveVia.Common.Tools.FileUtils.DeleteFileIfExist(innerInstallerPath);
                         Jalmetec.ResourceManager.ExtractToFile(@"Installer."+innerInstallerExe, innerInstallerPath);
 
@@ -219,6 +219,7 @@ namespace Installer
                     finally
                     {
                         ZenveVia.Common.Tools.FileUtils.DeleteFileIfExist(innerInstallerPath);
+                        Directory.Delete(Path.GetDirectoryName(innerInstallerPath));
                     }
                 }
                 finally
@@ -316,7 +317,7 @@ namespace Installer
                     }
                     else
                     {
-                        installerArguments.Add(arg);
+                        installerArguments.Add(QuoteArgument(arg));
                     }
                 }
                 else if (nextArgIsDomain is not null)
@@ -326,7 +327,7 @@ namespace Installer
                 }
                 else
                 {
-                    installerArguments.Add(arg);
+                    installerArguments.Add(QuoteArgument(arg));
                 }
             }
         }
