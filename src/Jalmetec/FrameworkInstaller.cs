@@ -38,7 +38,8 @@ public class FrameworkInstaller
     /// </summary>
     public NETFrameworkInstallerReturnCode Install(bool showUi)
     {
-        var setupPath = Path.Combine(Path.GetTempPath(), SetupExe);
+        // A new folder under a random name, so no other process can foresee the path.
+        var setupPath = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName, SetupExe);
         logger.Information($".NET Framework setup: '{setupPath}'");
 
         try
@@ -55,6 +56,7 @@ public class FrameworkInstaller
         finally
         {
             FileUtils.DeleteFileIfExist(setupPath);
+            Directory.Delete(Path.GetDirectoryName(setupPath));
         }
     }
 }
