@@ -273,7 +273,7 @@ namespace Installer
 
             installerOptions                = new();
             installerArguments              = new();
-            Action<InstallerOptions, string>?   nextArgIsDomain     = null;
+            Action<InstallerOptions, string>?   nextArgSetter       = null;
 
             foreach (var arg in args)
             {
@@ -293,37 +293,37 @@ namespace Installer
                     }
                     else if (comparer.Equals(arg, @"--key") || comparer.Equals(@"-k", arg))
                     {
-                        nextArgIsDomain = static (o, v) => o.ApiKey = v;
+                        nextArgSetter = static (o, v) => o.ApiKey = v;
                     }
                     else if (comparer.Equals(arg, @"--customerid"))
                     {
-                        nextArgIsDomain = static (o, v) => o.CustomerId = v;
+                        nextArgSetter = static (o, v) => o.CustomerId = v;
                     }
                     else if (comparer.Equals(arg, @"--policyid"))
                     {
-                        nextArgIsDomain = static (o, v) => o.PolicyId = v;
+                        nextArgSetter = static (o, v) => o.PolicyId = v;
                     }
                     else if (comparer.Equals(arg, @"--folderid"))
                     {
-                        nextArgIsDomain = static (o, v) => o.FolderId = v;
+                        nextArgSetter = static (o, v) => o.FolderId = v;
                     }
                     else if (comparer.Equals(arg, @"--jwt-payload"))
                     {
-                        nextArgIsDomain = static (o, v) => o.JwtPayload = v;
+                        nextArgSetter = static (o, v) => o.JwtPayload = v;
                     }
                     else if (comparer.Equals(arg, @"--config-json"))
                     {
-                        nextArgIsDomain = static (o, v) => o.ConfigJson = v;
+                        nextArgSetter = static (o, v) => o.ConfigJson = v;
                     }
                     else
                     {
                         installerArguments.Add(QuoteArgument(arg));
                     }
                 }
-                else if (nextArgIsDomain is not null)
+                else if (nextArgSetter is not null)
                 {
-                    nextArgIsDomain(installerOptions, arg);
-                    nextArgIsDomain = null;
+                    nextArgSetter(installerOptions, arg);
+                    nextArgSetter = null;
                 }
                 else
                 {
