@@ -96,8 +96,8 @@ namespace Installer
                     // The command line is masked before logging, because it may carry keys or
                     // tokens.
                     var cmdLine = Jalmetec.Installer.CommandLine.Mask(Environment.CommandLine);
-                    logger.Information($"Starting {"Brinefen"} {assemblyName.Name ?? "?"}, version {assemblyName.Version}");
-                    logger.Information($"    Product: '{"Brinefen"}'");
+                    logger.Information($"Starting Brinefen {assemblyName.Name ?? "?"}, version {assemblyName.Version}");
+                    logger.Information("    Product: 'Brinefen'");
                     logger.Information($"    ImageName: '{assemblyLocation}'");
                     logger.Information($"    Arguments: '{cmdLine}'");
                     logger.Information($"    OS Version: '{Environment.OSVersion}'");
@@ -207,7 +207,7 @@ namespace Installer
                         psi.Arguments                   = string.Join(" ", installerArguments);
                         psi.WorkingDirectory            = Path.GetTempPath();
 
-                        logger.Information($"Next stage installer is starting.");
+                        logger.Information("Next stage installer is starting.");
                         var process                     = Process.Start(psi);
                         // Blocks until the next stage exits, so the extracted file can be deleted
                         // in the finally below.
