@@ -403,7 +403,7 @@ namespace Installer
 
         private static void DebugHook()
         {
-            // Hook checking the environment variable is value.
+            // Does nothing unless BRINEFEN_DEBUG is set to a non-empty value.
             if (Environment.GetEnvironmentVariable(@"BRINEFEN_DEBUG") is null or "")
             {
                 return;
@@ -415,7 +415,7 @@ namespace Installer
                 Thread.Sleep(100);
             }
 
-            System.Diagnostics.Debugger.Break();
+            Debugger.Break();
         }
     }
 }
