@@ -167,8 +167,8 @@ namespace Installer
                                 // still runs, and --net462 tells it the framework was just
                                 // installed.
                                 case Jalmetec.NETFrameworkInstallerReturnCode.CompletedCorrectly:
+                                case Jalmetec.NETFrameworkInstallerReturnCode.RestartInitiated:
                                 case Jalmetec.NETFrameworkInstallerReturnCode.RestartRequired:
-                                case Jalmetec.NETFrameworkInstallerReturnCode.RestartRequiredButDifferentNumber:
                                     break;
                                 // An unknown code is reported but does not stop the run; execution
                                 // falls through and the next stage is still started.

@@ -9,7 +9,7 @@ public enum NETFrameworkInstallerReturnCode
     CompletedCorrectly                      = 0,
     InstallationCancelled                   = 1602, // user pressed Cancel
     FatalError                              = 1603,
-    RestartRequired                         = 1641,
-    RestartRequiredButDifferentNumber       = 3010,
+    RestartInitiated                        = 1641,
+    RestartRequired                         = 3010,
     DoesNotMeetSystemRequirements           = 5100,
 }
